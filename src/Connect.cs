@@ -40,10 +40,10 @@ namespace VTuneAddin
 			m_AddInInstance = (AddIn)addInInst;
 
             EnvDTE.Commands cmds  = m_ApplicationObject.Commands;
-            Microsoft.Office.Core._CommandBars cbars = m_ApplicationObject.CommandBars;
-            Microsoft.Office.Core.CommandBar foo  = (Microsoft.Office.Core.CommandBar)cbars["Tools"];
+            Microsoft.VisualStudio.CommandBars._CommandBars cbars = (Microsoft.VisualStudio.CommandBars._CommandBars)m_ApplicationObject.CommandBars;
+            Microsoft.VisualStudio.CommandBars.CommandBar foo  = (Microsoft.VisualStudio.CommandBars.CommandBar)cbars["Tools"];
 
-			Microsoft.Office.Core.CommandBarControl button;
+			Microsoft.VisualStudio.CommandBars.CommandBarControl button;
            
 
 			// Any failure here is swallowed and leaves the command field null. OnDisconnection
@@ -62,7 +62,7 @@ namespace VTuneAddin
 
                 // Each control is inserted at position 1 of the Tools bar, so the last one added
                 // ends up topmost.
-                button = LaunchVtuneCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)LaunchVtuneCommand.AddControl((object)foo, 1);
 			}
 			catch(System.Exception )
 			{
@@ -76,7 +76,7 @@ namespace VTuneAddin
                     "CallGraph", "Call Graph", "Run VTune™ Performance Analyzer Call Graph on your aplication", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
 
-                button = VTuneSamplingCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneSamplingCommand.AddControl((object)foo, 1);
             }
             catch (System.Exception)
             {
@@ -88,7 +88,7 @@ namespace VTuneAddin
                 VTuneCallgraphCommand = cmds.AddNamedCommand(m_AddInInstance,
                     "VTune", "Launch VTune™ Performance Analyzer ", "Launch VTune™ Performance Analyzer", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
-                button = VTuneCallgraphCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneCallgraphCommand.AddControl((object)foo, 1);
 
             }
             catch (System.Exception)
@@ -457,7 +457,7 @@ namespace VTuneAddin
 				if (commandName == "VTuneAddin.Connect.VTune")
 				{
 					handled = true;
-                    Process.Start(RunVTune);
+                    System.Diagnostics.Process.Start(RunVTune);
 					return;
 				}
 
