@@ -292,7 +292,7 @@ namespace VTuneAddin
                     AskUserToRebuild();
                     return;
                 }
-                ExecCommand = "/S" + AppName;
+                ExecCommand = "/C" + AppName;
             }
 
             if (ProgramArguments.Length > 2)
