@@ -311,6 +311,11 @@ namespace VTuneAddin
                     ExecCommand = ExecCommand + " /A" + StartProgram;
                     if (AppName.Length > 2)
                     {
+                        if (File.Exists(AppFileName) == false)
+                        {
+                            AskUserToRebuild();
+                            return;
+                        }
                         ExecCommand = ExecCommand + " /M" + AppName;
                     }
                 }
@@ -427,6 +432,7 @@ namespace VTuneAddin
 				// is missing, OpenSubKey returns null and the call throws, which sends control to
 				// the older-install lookup below.
 				RunVTune = rk.GetValue("").ToString();
+				rk.Close();
 				// Finding VTuneEnv.exe selects the HasVTune6 switch syntax (/W, /V, /A) in the
 				// handlers. The older lookup selects /S, /C and /M.
 				HasVTune6=true;
@@ -440,6 +446,7 @@ namespace VTuneAddin
                     // built by appending VTune.Exe to that folder.
                     rk2 = rk2.OpenSubKey("Software\\VB and VBA Program Settings\\VTune 4.0\\Globals");
                     VTuneLocation = rk2.GetValue("VTUNEDIR").ToString();
+                    rk2.Close();
                     RunVTune = VTuneLocation + "\\VTune.Exe";
                     HasVTune6 = false;
                 }
