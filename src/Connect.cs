@@ -19,9 +19,9 @@ namespace VTuneAddin
 		_DTE m_ApplicationObject;
 		AddIn m_AddInInstance;
 		bool HasVTune6;
-		Command LaunchVtuneCommand;
 		Command VTuneSamplingCommand;
 		Command VTuneCallgraphCommand;
+		Command LaunchVtuneCommand;
         string StartProgram="", ProgramArguments="", AppName="", StartProgramFileName="", AppFileName="";
 		/// <summary>Implements the constructor for the Add-in object. Place your initialization code within this method.</summary>
 		public Connect()
@@ -56,13 +56,13 @@ namespace VTuneAddin
 				// This registers the "Sampling" command, whose full name becomes
 				// "VTuneAddin.Connect.Sampling" as checked in QueryStatus and Exec. 12 is the
 				// bitmap id, and true selects a built-in Office bitmap.
-				LaunchVtuneCommand = cmds.AddNamedCommand(m_AddInInstance,
+				VTuneSamplingCommand = cmds.AddNamedCommand(m_AddInInstance,
 					  "Sampling", "Sampling and Counter Monitor", "Run VTune™ Performance Analyzer Quick Performance Analysis on your aplication", true ,12, ref contextGUIDS,
 					  (int)vsCommandStatus.vsCommandStatusSupported+(int)vsCommandStatus.vsCommandStatusEnabled);
 
                 // Each control is inserted at position 1 of the Tools bar, so the last one added
                 // ends up topmost.
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)LaunchVtuneCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneSamplingCommand.AddControl((object)foo, 1);
 			}
 			catch(System.Exception )
 			{
@@ -71,12 +71,11 @@ namespace VTuneAddin
             try
             {
                 object[] contextGUIDS = new object[] { };
-                // This field holds the CallGraph command, despite its name.
-                VTuneSamplingCommand = cmds.AddNamedCommand(m_AddInInstance,
+                VTuneCallgraphCommand = cmds.AddNamedCommand(m_AddInInstance,
                     "CallGraph", "Call Graph", "Run VTune™ Performance Analyzer Call Graph on your aplication", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
 
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneSamplingCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneCallgraphCommand.AddControl((object)foo, 1);
             }
             catch (System.Exception)
             {
@@ -84,11 +83,10 @@ namespace VTuneAddin
             try
             {
                 object[] contextGUIDS = new object[] { };
-                // This field holds the plain launch command ("VTune"), despite its name.
-                VTuneCallgraphCommand = cmds.AddNamedCommand(m_AddInInstance,
+                LaunchVtuneCommand = cmds.AddNamedCommand(m_AddInInstance,
                     "VTune", "Launch VTune™ Performance Analyzer ", "Launch VTune™ Performance Analyzer", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneCallgraphCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)LaunchVtuneCommand.AddControl((object)foo, 1);
 
             }
             catch (System.Exception)
@@ -104,12 +102,12 @@ namespace VTuneAddin
 		{
 			// Commands are deleted on every unload, so OnConnection must recreate them on the next
 			// load.
-			if (LaunchVtuneCommand != null)
-				LaunchVtuneCommand.Delete();
 			if (VTuneSamplingCommand != null)
 				VTuneSamplingCommand.Delete();
 			if (VTuneCallgraphCommand != null)
 				VTuneCallgraphCommand.Delete();
+			if (LaunchVtuneCommand != null)
+				LaunchVtuneCommand.Delete();
 		}
 
 		/// <summary>Implements the OnAddInsUpdate method of the IDTExtensibility2 interface. Receives notification when the collection of Add-ins has changed.</summary>
