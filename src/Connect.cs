@@ -41,7 +41,7 @@ namespace VTuneAddin
 
             EnvDTE.Commands cmds  = m_ApplicationObject.Commands;
             Microsoft.VisualStudio.CommandBars._CommandBars cbars = (Microsoft.VisualStudio.CommandBars._CommandBars)m_ApplicationObject.CommandBars;
-            Microsoft.VisualStudio.CommandBars.CommandBar foo  = (Microsoft.VisualStudio.CommandBars.CommandBar)cbars["Tools"];
+            Microsoft.VisualStudio.CommandBars.CommandBar toolsBar  = (Microsoft.VisualStudio.CommandBars.CommandBar)cbars["Tools"];
 
 			Microsoft.VisualStudio.CommandBars.CommandBarControl button;
            
@@ -62,7 +62,7 @@ namespace VTuneAddin
 
                 // Each control is inserted at position 1 of the Tools bar, so the last one added
                 // ends up topmost.
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneSamplingCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneSamplingCommand.AddControl((object)toolsBar, 1);
 			}
 			catch(System.Exception )
 			{
@@ -75,7 +75,7 @@ namespace VTuneAddin
                     "CallGraph", "Call Graph", "Run VTune™ Performance Analyzer Call Graph on your aplication", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
 
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneCallgraphCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneCallgraphCommand.AddControl((object)toolsBar, 1);
             }
             catch (System.Exception)
             {
@@ -86,7 +86,7 @@ namespace VTuneAddin
                 LaunchVtuneCommand = cmds.AddNamedCommand(m_AddInInstance,
                     "VTune", "Launch VTune™ Performance Analyzer ", "Launch VTune™ Performance Analyzer", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)LaunchVtuneCommand.AddControl((object)foo, 1);
+                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)LaunchVtuneCommand.AddControl((object)toolsBar, 1);
 
             }
             catch (System.Exception)
@@ -388,16 +388,16 @@ namespace VTuneAddin
 
                     // The debug command is compared in its evaluated form, since the raw setting may hold macros.
                     string vsAppFileName =vcdebug.Command;
-                    String evavlString = cfg.Evaluate(vsAppFileName);
+                    String evalString = cfg.Evaluate(vsAppFileName);
                     // When the debug command evaluates to the project's own primary output, no
                     // separate launcher is needed. StartProgram is cleared so the handlers launch
                     // the application directly.
-                    if (evavlString == AppFileName)
+                    if (evalString == AppFileName)
                         StartProgram = "";
                     else
                     {
-                        StartProgramFileName = evavlString;
-                        StartProgram = "\"" + evavlString + "\"";
+                        StartProgramFileName = evalString;
+                        StartProgram = "\"" + evalString + "\"";
                     }
                     AppName = "\"" + AppFileName + "\"";
                     break;
@@ -471,11 +471,11 @@ namespace VTuneAddin
 				_Solution DTE_Sol;
 				DTE_Sol = m_ApplicationObject.Solution;
 
-				Array projcts;
+				Array startupProjects;
 				// StartupProjects is null when no solution is open, and that case gets the same
 				// message as an empty list.
-				projcts = (Array)DTE_Sol.SolutionBuild.StartupProjects;
-				if(projcts == null || projcts.Length < 1)
+				startupProjects = (Array)DTE_Sol.SolutionBuild.StartupProjects;
+				if(startupProjects == null || startupProjects.Length < 1)
 					System.Windows.Forms.MessageBox.Show("You must have an open solution with a project to use this option!",
 						"Invalid request");
 				else
@@ -485,10 +485,10 @@ namespace VTuneAddin
 					Project CurProj = DTE_Sol.Projects.Item(1);
 					for(int i=1; i<= DTE_Sol.Projects.Count; i++)
 					{
-						string bar = DTE_Sol.Projects.Item(i).UniqueName;
+						string uniqueName = DTE_Sol.Projects.Item(i).UniqueName;
 						// Only the first startup project is considered. A match requires an exact,
 						// case-sensitive ordinal-culture compare of UniqueName.
-						int cmp = bar.CompareTo(projcts.GetValue(0));
+						int cmp = uniqueName.CompareTo(startupProjects.GetValue(0));
 						if(cmp == 0)
 						{
 							CurProj = DTE_Sol.Projects.Item(i);
