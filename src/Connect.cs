@@ -41,10 +41,8 @@ namespace VTuneAddin
 
             EnvDTE.Commands cmds  = m_ApplicationObject.Commands;
             Microsoft.VisualStudio.CommandBars._CommandBars cbars = (Microsoft.VisualStudio.CommandBars._CommandBars)m_ApplicationObject.CommandBars;
-            Microsoft.VisualStudio.CommandBars.CommandBar toolsBar  = (Microsoft.VisualStudio.CommandBars.CommandBar)cbars["Tools"];
+            Microsoft.VisualStudio.CommandBars.CommandBar toolsBar  = cbars["Tools"];
 
-			Microsoft.VisualStudio.CommandBars.CommandBarControl button;
-           
 
 			// Any failure here is swallowed and leaves the command field null. OnDisconnection
 			// checks that before deleting.
@@ -62,7 +60,7 @@ namespace VTuneAddin
 
                 // Each control is inserted at position 1 of the Tools bar, so the last one added
                 // ends up topmost.
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneSamplingCommand.AddControl((object)toolsBar, 1);
+                VTuneSamplingCommand.AddControl(toolsBar, 1);
 			}
 			catch(System.Exception )
 			{
@@ -75,7 +73,7 @@ namespace VTuneAddin
                     "CallGraph", "Call Graph", "Run VTune™ Performance Analyzer Call Graph on your aplication", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
 
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)VTuneCallgraphCommand.AddControl((object)toolsBar, 1);
+                VTuneCallgraphCommand.AddControl(toolsBar, 1);
             }
             catch (System.Exception)
             {
@@ -86,7 +84,7 @@ namespace VTuneAddin
                 LaunchVtuneCommand = cmds.AddNamedCommand(m_AddInInstance,
                     "VTune", "Launch VTune™ Performance Analyzer ", "Launch VTune™ Performance Analyzer", true, 12, ref contextGUIDS,
                     (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
-                button = (Microsoft.VisualStudio.CommandBars.CommandBarControl)LaunchVtuneCommand.AddControl((object)toolsBar, 1);
+                LaunchVtuneCommand.AddControl(toolsBar, 1);
 
             }
             catch (System.Exception)
@@ -387,8 +385,7 @@ namespace VTuneAddin
                         ProgramArguments = "";
 
                     // The debug command is compared in its evaluated form, since the raw setting may hold macros.
-                    string vsAppFileName =vcdebug.Command;
-                    String evalString = cfg.Evaluate(vsAppFileName);
+                    String evalString = cfg.Evaluate(vcdebug.Command);
                     // When the debug command evaluates to the project's own primary output, no
                     // separate launcher is needed. StartProgram is cleared so the handlers launch
                     // the application directly.
@@ -488,8 +485,7 @@ namespace VTuneAddin
 						string uniqueName = DTE_Sol.Projects.Item(i).UniqueName;
 						// Only the first startup project is considered. A match requires an exact,
 						// case-sensitive ordinal-culture compare of UniqueName.
-						int cmp = uniqueName.CompareTo(startupProjects.GetValue(0));
-						if(cmp == 0)
+						if(uniqueName.CompareTo(startupProjects.GetValue(0)) == 0)
 						{
 							CurProj = DTE_Sol.Projects.Item(i);
 							break;
