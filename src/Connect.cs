@@ -501,11 +501,11 @@ namespace VTuneAddin
 
                     // The project kind is chosen by its code model language GUID. Any other
                     // language stops here before the handlers run.
-                    if (CurProj.CodeModel.Language == "{B5E9BD34-6D3E-4B5D-925E-8A43B79820B4}" || CurProj.CodeModel.Language == "{B5E9BD33-6D3E-4B5D-925E-8A43B79820B4}" )//C# or VB
+                    if (CurProj.CodeModel.Language == CodeModelLanguageConstants.vsCMLanguageCSharp || CurProj.CodeModel.Language == CodeModelLanguageConstants.vsCMLanguageVB )
                     {
                         ParseCSharpAndVBProjects(CurProj);
                     }
-                    else if (CurProj.CodeModel.Language == "{B5E9BD32-6D3E-4B5D-925E-8A43B79820B4}") // Cpp
+                    else if (CurProj.CodeModel.Language == CodeModelLanguageConstants.vsCMLanguageVC)
                     {
                         ParseCppProjects(CurProj);
                     }

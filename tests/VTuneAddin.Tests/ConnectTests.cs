@@ -13,7 +13,7 @@ namespace VTuneAddin.Tests
 	/// <summary>The add-in's jobs, run through the Visual Studio stand-in as it joins the add-in.</summary>
 	public class ConnectTests : IDisposable
 	{
-		const string CSharp = "{B5E9BD34-6D3E-4B5D-925E-8A43B79820B4}", Cpp = "{B5E9BD32-6D3E-4B5D-925E-8A43B79820B4}";
+		const string CSharp = CodeModelLanguageConstants.vsCMLanguageCSharp, Cpp = CodeModelLanguageConstants.vsCMLanguageVC;
 		const string AppPaths = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\VTuneEnv.exe";
 		const string OlderVTune = "Software\\VB and VBA Program Settings\\VTune 4.0\\Globals";
 		static readonly string VTuneFolder = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ConnectTests).Assembly.Location), "../../../../../stubs/vtune"));
