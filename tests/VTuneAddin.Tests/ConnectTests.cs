@@ -98,7 +98,7 @@ namespace VTuneAddin.Tests
 			return null;
 		}
 
-		// Job 1: the three commands, and a button for each on the Tools bar, the last added on top.
+		// The three commands, and a button for each on the Tools bar, the last added on top.
 		[Fact]
 		public void LoadRegistersThreeCommandsWithButtons()
 		{
@@ -107,7 +107,7 @@ namespace VTuneAddin.Tests
 			Assert.Equal(new[] { "Launch VTune™ Performance Analyzer ", "Call Graph", "Sampling and Counter Monitor" }, host.ToolsBar);
 		}
 
-		// Job 2: the three commands are supported and enabled; other names and text queries are left alone.
+		// The three commands are supported and enabled; other names and text queries are left alone.
 		[Fact]
 		public void QueryStatusEnablesOnlyTheThreeCommands()
 		{
@@ -127,7 +127,6 @@ namespace VTuneAddin.Tests
 			Assert.Equal(vsCommandStatus.vsCommandStatusUnsupported, textQuery);
 		}
 
-		// Job 3
 		[Fact]
 		public void VTuneStartsVTuneWithNoArguments()
 		{
@@ -135,21 +134,20 @@ namespace VTuneAddin.Tests
 			Assert.True(Handled);
 		}
 
-		// Job 4: the start program, with the project's output as the module.
+		// The start program, with the project's output as the module.
 		[Fact]
 		public void SamplingStartsTheStartProgram()
 		{
 			Assert.Equal(new[] { VTuneEnv, "/WQPA", "/VS", "/A" + Runner, "/M" + App, "/P-n 3" }, Run(Load(CSharpProject(), CSharpConfiguration(Runner)), "Sampling"));
 		}
 
-		// Job 5: no start program, so the project's output is the application.
+		// No start program, so the project's output is the application.
 		[Fact]
 		public void CallGraphStartsTheProjectOutput()
 		{
 			Assert.Equal(new[] { VTuneEnv, "/WQPA", "/VC", "/A" + App, "/P-n 3" }, Run(Load(CSharpProject(), CSharpConfiguration("")), "CallGraph"));
 		}
 
-		// Job 6
 		[Fact]
 		public void UnloadDeletesCommandsAndButtons()
 		{
